@@ -372,7 +372,7 @@ namespace YoutubeNet
                 {
                     try
                     {
-                        System.Diagnostics.Process.Start(linkUri.AbsoluteUri);
+                        frmYoutube.OpenUrl(linkUri.AbsoluteUri);
                     }
                     catch { }
                 }

@@ -118,7 +118,7 @@ namespace YoutubeNet
                     Youtube();
                 }
 		    }
-            catch(System.Threading.ThreadAbortException e)
+            catch(System.Exception e)
             {
                 Console.Write(e.ToString());
             }

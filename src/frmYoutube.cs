@@ -385,6 +385,7 @@ namespace YoutubeNet {
             this.tabSelect.SelectedIndex = 0;
             this.tabSelect.Size = new System.Drawing.Size(924, 500);
             this.tabSelect.TabIndex = 8;
+            this.tabSelect.SelectedIndexChanged += new System.EventHandler(this.tabSelect_SelectedIndexChanged);
             // 
             // tabList
             // 
@@ -660,7 +661,7 @@ namespace YoutubeNet {
                 this.Invoke(new AddImageListDelegate(AddImageList), new object[] {sUrl, Thumbnail , LargeIcon});
                 return;
             }
-            ThumbImageList.Images.Add(Thumbnail);
+            ThumbImageList.Images.Add(new Bitmap(Thumbnail));
             lstThumb.Add(LargeIcon, sUrl);
         }
         private delegate void AddImageListDelegate(string sUrl,System.Drawing.Image Thumbnail, System.Drawing.Image LargeIcon);
@@ -756,7 +757,7 @@ namespace YoutubeNet {
             foreach (System.Windows.Forms.ListViewItem item in col){
                 if (item.Tag != null && item.Tag.ToString() != ""){
                     try{
-                        System.Diagnostics.Process.Start(item.Tag.ToString());
+                        OpenUrl(item.Tag.ToString());
                     }
                     catch{
                     }
@@ -772,12 +773,20 @@ namespace YoutubeNet {
             timerTabChange.Stop();
         }
 
+        /* Mono leaves unpainted the header of a list that got its items while hidden */
+        private void tabSelect_SelectedIndexChanged(object sender, System.EventArgs e) {
+            lstDetail.BeginUpdate();
+            lstDetail.EndUpdate();
+            lstView.BeginUpdate();
+            lstView.EndUpdate();
+        }
+
         private void lstView_DoubleClick(object sender, System.EventArgs e) {
             System.Windows.Forms.ListView.SelectedListViewItemCollection col = lstView.SelectedItems;
             foreach (System.Windows.Forms.ListViewItem item in col){
                 if (item.Tag != null && item.Tag.ToString() != ""){
                     try{
-                        System.Diagnostics.Process.Start(item.Tag.ToString());
+                        OpenUrl(item.Tag.ToString());
                     }
                     catch{
                     }
@@ -914,6 +923,7 @@ namespace YoutubeNet {
                     string sDone = "";
                     if ( e.Current == e.FileLength){
                         sDone = "完了";
+                        m_VideoData.Tables["Download"].Select(string.Format("Index = {0}",nIndex))[0]["FileSize"] = e.FileLength;
                         if (proBar != null) {
                             lstDownload.RemoveEmbeddedControl(proBar);
                         }
@@ -1009,9 +1019,19 @@ namespace YoutubeNet {
             }
         }
 
+        /* Mono on Unix does not hand a URL to the desktop's opener itself */
+        internal static void OpenUrl(string sUrl) {
+            if (Environment.OSVersion.Platform == PlatformID.Unix) {
+                System.Diagnostics.Process.Start("xdg-open", "\"" + sUrl.Replace("\"", "%22") + "\"");
+            }
+            else {
+                System.Diagnostics.Process.Start(sUrl);
+            }
+        }
+
         private void menuHomePage_Click(object sender, System.EventArgs e) {
             try{
-                System.Diagnostics.Process.Start("http://videotool.example/");
+                OpenUrl("http://videotool.example/");
             }
             catch{
             }
@@ -1019,7 +1039,7 @@ namespace YoutubeNet {
 
         private void menuHelp_Click(object sender, System.EventArgs e) {
             try{
-                System.Diagnostics.Process.Start("http://videotool.example/help.html");
+                OpenUrl("http://videotool.example/help.html");
             }
             catch{
             }
