@@ -86,11 +86,6 @@ namespace VideoSite
 			return ((IPEndPoint)m_Listener.LocalEndpoint).Port;
 		}
 
-		public void Stop()
-		{
-			m_Listener.Stop();
-		}
-
 		private void AcceptLoop()
 		{
 			try
@@ -142,6 +137,8 @@ namespace VideoSite
 		{
 			NameValueCollection q = HttpUtility.ParseQueryString(uri.Query, Encoding.UTF8);
 			string sPath = uri.AbsolutePath;
+			Video v = Find(sPath.StartsWith("/vi/") ? sPath.Split('/')[2] : (q["v"] ?? q["video_id"]));
+			byte[] profile = sPath == "/profile" ? ProfilePage(q["user"]) : null;
 			if (uri.Host != "youtube.com" && !uri.Host.EndsWith(".youtube.com"))
 			{
 				Send(stream, 404, "text/plain", Encoding.ASCII.GetBytes("not found"), null);
@@ -152,23 +149,22 @@ namespace VideoSite
 			}
 			else if (sPath == "/api2_rest" && q["method"] == "youtube.videos.get_details")
 			{
-				Send(stream, 200, "text/xml; charset=utf-8", Details(Find(q["video_id"])), null);
+				Send(stream, 200, "text/xml; charset=utf-8", Details(v), null);
 			}
-			else if (sPath.StartsWith("/vi/") && sPath.EndsWith("/default.png") && Find(sPath.Split('/')[2]) != null)
+			else if (sPath.StartsWith("/vi/") && sPath.EndsWith("/default.png") && v != null)
 			{
-				Send(stream, 200, "image/png", Thumbnail(Find(sPath.Split('/')[2])), null);
+				Send(stream, 200, "image/png", Thumbnail(v), null);
 			}
-			else if (sPath == "/watch" && Find(q["v"]) != null)
+			else if (sPath == "/watch" && v != null)
 			{
-				Send(stream, 200, "text/html; charset=utf-8", WatchPage(Find(q["v"])), null);
+				Send(stream, 200, "text/html; charset=utf-8", WatchPage(v), null);
 			}
-			else if (sPath == "/profile" && ProfilePage(q["user"]) != null)
+			else if (profile != null)
 			{
-				Send(stream, 200, "text/html; charset=utf-8", ProfilePage(q["user"]), null);
+				Send(stream, 200, "text/html; charset=utf-8", profile, null);
 			}
-			else if (sPath == "/get_video.php" && Find(q["video_id"]) != null && Find(q["video_id"]).FileSize > 0)
+			else if (sPath == "/get_video.php" && v != null && v.FileSize > 0)
 			{
-				Video v = Find(q["video_id"]);
 				if (q["t"] != Token(v))
 					Send(stream, 403, "text/plain", Encoding.ASCII.GetBytes("forbidden"), null);
 				else
