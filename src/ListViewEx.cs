@@ -2,7 +2,8 @@
  * A ListView that holds controls embedded in its cells, such as the progress bar of a download
  * row. Each control is tied to a column and to the row's item, and is kept inside that cell: a
  * timer places the controls again while any are embedded, so they follow a resized column or a
- * scrolled list, and a control whose cell is scrolled under the header is hidden.
+ * scrolled list, and a control whose cell is scrolled under the header is moved out of sight above
+ * the list's top edge.
  */
 using System;
 using System.Collections;
@@ -40,8 +41,6 @@ namespace YoutubeNet
 			ec.Item = Items[row];
 			m_EmbeddedControls.Add(ec);
 			Controls.Add(c);
-			// Under Mono the list's own item area is a child too: the control must lie above it.
-			c.BringToFront();
 			PlaceEmbeddedControls();
 			m_PlaceTimer.Start();
 		}
@@ -88,11 +87,16 @@ namespace YoutubeNet
 			{
 				Rectangle rc = ec.Item.SubItems[ec.Column].Bounds;
 				rc.Inflate(-1, -1);
+				if (rc.Top < nTop - 1)
+				{
+					// Moved, not hidden: under Mono, a child that is shown again or brought to the front
+					// is stacked below the list's own header and item area, its implicit children.
+					rc.Y = -rc.Height;
+				}
 				if (ec.Control.Bounds != rc)
 				{
 					ec.Control.Bounds = rc;
 				}
-				ec.Control.Visible = rc.Top >= nTop - 1 && rc.Width > 0;
 			}
 		}
 

@@ -6,7 +6,9 @@
 using System;
 using System.Collections;
 using System.IO;
+using System.Linq;
 using System.Reflection;
+using System.Runtime.InteropServices;
 using System.Threading;
 using System.Windows.Forms;
 using VideoSite;
@@ -149,6 +151,32 @@ namespace YoutubeNet.Tests
 			System.Diagnostics.Process.Start("chmod", "+x " + sScript).WaitForExit();
 			Environment.SetEnvironmentVariable("PATH", sDir + ":" + Environment.GetEnvironmentVariable("PATH"));
 			return Path.Combine(sDir, "opened");
+		}
+
+		[DllImport("libX11")]
+		private static extern IntPtr XOpenDisplay(IntPtr name);
+
+		[DllImport("libX11")]
+		private static extern int XQueryTree(IntPtr display, IntPtr window, out IntPtr root, out IntPtr parent,
+			out IntPtr children, out int count);
+
+		/// <summary>
+		/// Whether the X windows of the list's embedded bars lie above all its other child windows
+		/// (its header and item area). Under Mono a control's handle is the inner of its two windows.
+		/// </summary>
+		public static bool BarsOnTop(ListViewEx list, ProgressBar[] bars)
+		{
+			IntPtr display = XOpenDisplay(IntPtr.Zero), root, parent, children;
+			int count;
+			XQueryTree(display, list.Handle, out root, out parent, out children, out count);
+			IntPtr[] bottomFirst = new IntPtr[count];
+			Marshal.Copy(children, bottomFirst, 0, count);
+			IntPtr[] barWindows = bars.Select(b =>
+			{
+				XQueryTree(display, b.Handle, out root, out parent, out children, out count);
+				return parent;
+			}).ToArray();
+			return bottomFirst.Skip(bottomFirst.Length - bars.Length).All(w => barWindows.Contains(w));
 		}
 
 		public void Dispose()

@@ -181,21 +181,36 @@ namespace YoutubeNet.Tests
 		}
 
 		[Fact]
-		public void QueueDownload_AddsWaitingRowWithProgressBarInItsCell()
+		public void QueueDownload_AddsWaitingRowsWithProgressBarsInTheirCells()
 		{
+			string[] ids = { "cat004", "cat008", "cat002" };
+			foreach (string sId in ids)
+			{
+				File.Delete(MovieFile(sId));
+			}
 			using (App app = new App())
 			{
-				app.SearchAndWait("http://www.youtube.com/watch?v=cat007");
 				ThumbnailControl grid = app.Get<ThumbnailControl>("lstThumb");
-				App.Raise(grid, "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, 20, 20, 0));
-				app.AddDownload(grid);
+				foreach (string sId in ids)
+				{
+					app.SearchAndWait("http://www.youtube.com/watch?v=" + sId);
+					App.Raise(grid, "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, 20, 20, 0));
+					app.AddDownload(grid);
+				}
 
 				ListViewEx downloads = app.Get<ListViewEx>("lstDownload");
-				Assert.Equal(new[] { "Grumpy cat Monday", "", "待機", "", "http://www.youtube.com/watch?v=cat007" },
-					downloads.Items[0].SubItems.Cast<ListViewItem.ListViewSubItem>().Select(s => s.Text));
-				ProgressBar bar = Assert.IsType<ProgressBar>(downloads.GetEmbeddedControl(3, 0));
-				Assert.True(downloads.Items[0].SubItems[3].Bounds.Contains(bar.Bounds));
-				Assert.True(bar.Visible);
+				Assert.Equal(new[] { "子猫のおひるね", "", "待機", "", "http://www.youtube.com/watch?v=cat002" },
+					downloads.Items[2].SubItems.Cast<ListViewItem.ListViewSubItem>().Select(s => s.Text));
+				ProgressBar[] bars = Enumerable.Range(0, 3)
+					.Select(i => Assert.IsType<ProgressBar>(downloads.GetEmbeddedControl(3, i))).ToArray();
+				App.Pump(300);
+				for (int i = 0; i < 3; i++)
+				{
+					Assert.True(downloads.Items[i].SubItems[3].Bounds.Contains(bars[i].Bounds));
+					Assert.True(bars[i].Visible);
+				}
+				Assert.True(App.BarsOnTop(downloads, bars), "a bar lies under the list's header or item area");
+				App.WaitUntil(() => Column(downloads, 2).All(s => s == "完了"), "the downloads end");
 			}
 		}
 

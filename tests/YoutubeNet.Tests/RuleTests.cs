@@ -58,9 +58,13 @@ namespace YoutubeNet.Tests
 				list.Columns[0].Width += 40;
 				App.Pump(200);
 
-				Assert.False(bars[0].Visible);
+				Assert.True(bars[0].Bottom <= 0);
 				Assert.True(bars[15].Visible);
 				Assert.True(list.Items[15].SubItems[3].Bounds.Contains(bars[15].Bounds));
+				list.Items[0].EnsureVisible();
+				App.Pump(200);
+				Assert.True(list.Items[0].SubItems[3].Bounds.Contains(bars[0].Bounds));
+				Assert.True(App.BarsOnTop(list, bars), "a bar scrolled back lies under the list's header or item area");
 				Assert.Same(bars[15], list.GetEmbeddedControl(3, 15));
 				list.RemoveEmbeddedControl(bars[15]);
 				Assert.Null(list.GetEmbeddedControl(3, 15));
