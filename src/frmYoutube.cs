@@ -907,6 +907,8 @@ namespace YoutubeNet {
                 dl.ProgressChanged += new DownloadProgressHandler(this.ProgressChanged);
                 dl.StateChanged += new DownloadProgressHandler(this.StateChanged);
                 dl.Download(inst.URLs[0], inst.Destination, inst.Index, inst.CancelEvent);
+            }catch(ThreadAbortException){
+                // the runtime ends this pool thread as the program exits: nothing to report
             }catch(System.Exception err){
                 System.Windows.Forms.MessageBox.Show(err.ToString());
             }

@@ -346,14 +346,29 @@ namespace YoutubeNet.Tests
 		}
 
 		[Fact]
-		public void Exit_ClosesProgramStoppingRunningSearch()
+		public void Exit_ClosesProgramStoppingRunningSearchAndEndsAbortedDownloadWithoutDialog()
 		{
+			File.Delete(MovieFile("cat010"));
 			using (App app = new App())
 			{
 				app.Search("cats");
 				App.WaitUntil(() => app.Get<ListView>("lstDetail").Items.Count > 0, "the first video arrives");
 				Thread search = app.Get<YoutubeThread>("m_Thread").MainThread;
+				// A download on a thread that the test can abort, as Mono's runtime aborts the pool's
+				// threads once the program's Main returns.
+				object inst = Activator.CreateInstance(typeof(frmYoutube).Assembly.GetType("YoutubeNet.DownloadInst"),
+					new string[] { "http://www.youtube.com/watch?v=cat010" }, "", new AutoResetEvent(false), 0);
+				Thread download = new Thread(() => app.Call("SingleDownload", inst)) { IsBackground = true };
+				download.Start();
+				App.WaitUntil(() => File.Exists(MovieFile("cat010")), "the download starts");
 				app.Get<MenuItem>("menuClose").PerformClick();
+				download.Abort();
+				bool bEnded = download.Join(5000);
+				foreach (Form f in Application.OpenForms.Cast<Form>().Where(f => f.Modal).ToArray())
+				{
+					f.BeginInvoke(new MethodInvoker(f.Close));
+				}
+				Assert.True(bEnded, "the aborted download showed a dialog");
 				App.Pump(300);
 				Assert.True(app.Form.IsDisposed);
 				Assert.False(search.IsAlive);
