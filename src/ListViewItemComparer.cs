@@ -85,14 +85,15 @@ namespace YoutubeNet
 			System.Windows.Forms.ListViewItem ix = (System.Windows.Forms.ListViewItem)x;
 			System.Windows.Forms.ListViewItem iy = (System.Windows.Forms.ListViewItem)y;
 
+			ComparerMode mode = _mode;
 			if(_columnModes != null && _columnModes.Length > _column)
 			{
-				// The per-column mode is written back into _mode, so it stays in effect for later
-				// comparisons on columns beyond the array's length.
-				_mode = _columnModes[_column];
+				// The per-column mode holds for this comparison alone; columns beyond the array's
+				// length keep the fallback mode.
+				mode = _columnModes[_column];
 			}
 
-			switch(_mode)
+			switch(mode)
 			{
 				case ComparerMode.String:
 					c = String.Compare( ix.SubItems[ _column ].Text,

@@ -50,10 +50,14 @@ namespace YoutubeNet
         private const int baseSize = 120;
         private const int padding = 2;
         /// <summary>
-        /// Side of the square box an image is fitted into; updateRowsCols lowers it whenever it
-        /// would not fit inside a grid cell minus padding.
+        /// Side of the square box an image is fitted into; updateRowsCols sets it to setThumbSize,
+        /// lowered whenever that would not fit inside a grid cell minus padding.
         /// </summary>
         private int thumbSize;
+        /// <summary>
+        /// The size given through ThumbnailSize, which the layout returns to once a cell is wide enough.
+        /// </summary>
+        private int setThumbSize;
         private int cols;
         private int rows;
         /// <summary>
@@ -89,7 +93,7 @@ namespace YoutubeNet
             BackColor = SystemColors.Window;
             framePen = new Pen(SystemColors.Highlight, 2);
 
-            thumbSize = 100;
+            setThumbSize = thumbSize = 100;
             selectedIndex = -1;
             updateRowsCols();
         }
@@ -104,6 +108,11 @@ namespace YoutubeNet
                 if (components != null) 
                 {
                     components.Dispose();
+                }
+                framePen.Dispose();
+                foreach (Thumbnail thumb in images)
+                {
+                    thumb.ThumbnailImage.Dispose();
                 }
             }
             base.Dispose( disposing );
@@ -211,7 +220,7 @@ namespace YoutubeNet
             {
                 return;
             }
-            cols = ClientSize.Width / (thumbSize + padding * 2);
+            cols = ClientSize.Width / (setThumbSize + padding * 2);
             // At least one column, so a narrow control gets one full-width cell and thumbSize is
             // reduced to fit it.
             if (cols == 0)
@@ -227,6 +236,7 @@ namespace YoutubeNet
             {
                 rows++;
             }
+            thumbSize = setThumbSize;
             if (thumbSize > gridSize - padding * 2)
             {
                 thumbSize = gridSize - padding * 2;
@@ -270,7 +280,7 @@ namespace YoutubeNet
             {
                 // The value is stored even with no images and takes effect at the next Add, resize
                 // or Clear.
-                thumbSize = value;
+                setThumbSize = thumbSize = value;
                 if (images.Count == 0)
                 {
                     return;
@@ -329,8 +339,9 @@ namespace YoutubeNet
             int row = (e.Y - AutoScrollPosition.Y) / gridSize;
             int index = row * cols + col;
 
-            // Clicks in empty cells past the last tile are ignored.
-            if (index > images.Count - 1)
+            // Clicks in empty cells past the last tile, or in the pixels right of the last column,
+            // are ignored.
+            if (col >= cols || index > images.Count - 1)
             {
                 return;
             }

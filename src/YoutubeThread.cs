@@ -160,12 +160,15 @@ namespace YoutubeNet
                 string Uri = string.Format(sUri, nCount);
 
                 //XML読み込みの雛形
-                WebClient objWebClient = new System.Net.WebClient();
-                Stream objStream = objWebClient.OpenRead(Uri);
-                StreamReader objStreamReader = new StreamReader(objStream);
-                string strResult = objStreamReader.ReadToEnd();
-                objStreamReader.Close();
-                objStream.Close();
+                string strResult;
+                using (WebClient objWebClient = new System.Net.WebClient())
+                using (Stream objStream = objWebClient.OpenRead(Uri))
+                {
+                    StreamReader objStreamReader = new StreamReader(objStream);
+                    strResult = objStreamReader.ReadToEnd();
+                    objStreamReader.Close();
+                    objStream.Close();
+                }
 
                 //DATASETの設定
                 DataSet ds = new DataSet();
@@ -327,8 +330,8 @@ namespace YoutubeNet
         private bool DownloadVideo(string sUrl, int nHierarchy)
         {
 
-            sUrl.ToLower();
-            if(sUrl.IndexOf("www.youtube.com/watch?") != -1)
+            string sLower = sUrl.ToLower();
+            if(sLower.IndexOf("www.youtube.com/watch?") != -1)
             {
                 if(!IsExistUrl(sUrl))
                 {
@@ -435,12 +438,15 @@ namespace YoutubeNet
             sAPI += "&dev_id=YOUR_DEV_ID&video_id=" + sVideoID;
 
             //読み込み
-            WebClient objWebClient = new System.Net.WebClient();
-            Stream objStream = objWebClient.OpenRead(sAPI);
-            StreamReader objStreamReader = new StreamReader(objStream);
-            string strResult = objStreamReader.ReadToEnd();
-            objStreamReader.Close();
-            objStream.Close();
+            string strResult;
+            using (WebClient objWebClient = new System.Net.WebClient())
+            using (Stream objStream = objWebClient.OpenRead(sAPI))
+            {
+                StreamReader objStreamReader = new StreamReader(objStream);
+                strResult = objStreamReader.ReadToEnd();
+                objStreamReader.Close();
+                objStream.Close();
+            }
 
             DataSet ds = new DataSet();
             StringReader stream = new StringReader(strResult);

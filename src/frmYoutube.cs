@@ -998,10 +998,12 @@ namespace YoutubeNet {
         private delegate void DownloadHandler(ProgressEvent e);
         private void menuCancel_Click(object sender, System.EventArgs e) {
             int nIndex = -1;
+            ListViewItem cancelItem = null;
             System.Windows.Forms.ListView.SelectedListViewItemCollection col = lstDownload.SelectedItems;
             foreach (System.Windows.Forms.ListViewItem item in col){
                 if (item.Tag != null && item.Tag.ToString() != ""){
                     nIndex = Convert.ToInt32(item.Tag.ToString());
+                    cancelItem = item;
                     break;
                 }
             }
@@ -1015,6 +1017,12 @@ namespace YoutubeNet {
                             WaitHandle evwh = (WaitHandle)Row["Event"];
                             ((AutoResetEvent)evwh).Set();
                             break;//1件しかRowは入っていない筈なのでbreak
+                        }
+                        //待機中はまだダウンロードが始まっていないので、ここでキャンセルにする
+                        if ((int)Row["State"] == 0){
+                            Row["State"] = 4;
+                            lstDownload.RemoveEmbeddedControl(lstDownload.GetEmbeddedControl(3, cancelItem.Index));
+                            cancelItem.SubItems[2].Text = "キャンセル";
                         }
                     }
                 }
@@ -1157,7 +1165,7 @@ namespace YoutubeNet {
                             strText.Append(MakeCsv(sRow["Thumbnail_url"]));
                         }
                         else {
-                            strText.Append(",");
+                            strText.Append("");//最後の列なのでカンマは付けない
                         }
                         writer.WriteLine(strText.ToString().Substring(0, strText.ToString().Length));
                         strText.Length = 0;

@@ -6,6 +6,7 @@ using System;
 using System.Drawing;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Text;
 using System.Threading;
 using System.Windows.Forms;
@@ -75,7 +76,7 @@ namespace YoutubeNet.Tests
 		}
 
 		[Fact]
-		public void TagSearch_EmptyWordShowsMessageAndSearchesNothing()
+		public void TagSearch_EmptyWordShowsMessageAndSearchesNothingAndFailedReadEndsSearch()
 		{
 			using (App app = new App())
 			{
@@ -89,6 +90,27 @@ namespace YoutubeNet.Tests
 				Assert.Equal("検索語句を入力してください", sShown);
 				Assert.Null(app.Get<YoutubeThread>("m_Thread"));
 				Assert.True(app.Get<Button>("btnSearch").Enabled);
+
+				// A read that fails (here no proxy answers) ends the search; the program goes on. The
+				// test host outlives a thread's unhandled failure, so the test reads what the search
+				// printed as it handled it.
+				StringWriter printed = new StringWriter();
+				TextWriter console = Console.Out;
+				IWebProxy proxy = WebRequest.DefaultWebProxy;
+				Console.SetOut(printed);
+				WebRequest.DefaultWebProxy = new WebProxy("http://127.0.0.1:1");
+				try
+				{
+					app.SearchAndWait("cats");
+				}
+				finally
+				{
+					WebRequest.DefaultWebProxy = proxy;
+					Console.SetOut(console);
+				}
+				Assert.Contains("WebException", printed.ToString());
+				Assert.Empty(app.Get<ListView>("lstDetail").Items);
+				Assert.Null(app.Get<Message>("m_frmMessage"));
 			}
 		}
 
@@ -242,23 +264,43 @@ namespace YoutubeNet.Tests
 		}
 
 		[Fact]
-		public void CancelDownload_RowShowsCancel()
+		public void CancelDownload_RowShowsCancelAndCancelledWaitingRowNeverStarts()
 		{
-			File.Delete(MovieFile("cat010"));
+			string[] ids = { "cat010", "cat008", "mus002" };
+			foreach (string sId in ids)
+			{
+				File.Delete(MovieFile(sId));
+			}
 			using (App app = new App())
 			{
-				app.SearchAndWait("http://www.youtube.com/watch?v=cat010");
+				app.SearchAndWait("http://www.youtube.com/profile?user=sakura");
 				ListView detail = app.Get<ListView>("lstDetail");
 				app.ShowTab(1);
-				detail.Items[0].Selected = true;
-				app.AddDownload(detail);
+				// cat010 and cat008 download; mus002 waits behind them.
+				foreach (string sId in ids)
+				{
+					foreach (ListViewItem item in detail.Items) item.Selected = item.Tag.ToString().EndsWith(sId);
+					app.AddDownload(detail);
+				}
 
 				ListViewEx downloads = app.Get<ListViewEx>("lstDownload");
+				Action<int> cancel = delegate(int nRow)
+				{
+					foreach (ListViewItem item in downloads.Items) item.Selected = item.Index == nRow;
+					app.Get<MenuItem>("menuCancel").PerformClick();
+				};
 				App.WaitUntil(() => downloads.Items[0].SubItems[2].Text.Contains("/4800000"), "the download reports progress");
 				Assert.True(((ProgressBar)downloads.GetEmbeddedControl(3, 0)).Value > 0);
-				downloads.Items[0].Selected = true;
-				app.Get<MenuItem>("menuCancel").PerformClick();
-				App.WaitUntil(() => downloads.Items[0].SubItems[2].Text == "キャンセル", "the row shows the cancel");
+				Assert.Equal("待機", downloads.Items[2].SubItems[2].Text);
+				cancel(2);
+				Assert.Equal("キャンセル", downloads.Items[2].SubItems[2].Text);
+				Assert.Null(downloads.GetEmbeddedControl(3, 2));
+				cancel(0);
+				cancel(1);
+				App.WaitUntil(() => Column(downloads, 2).All(s => s == "キャンセル"), "the rows show the cancel");
+				App.Pump(1500);
+				Assert.Equal("キャンセル", downloads.Items[2].SubItems[2].Text);
+				Assert.False(File.Exists(MovieFile("mus002")));
 				Assert.InRange(new FileInfo(MovieFile("cat010")).Length, 1, 4799999);
 			}
 		}
