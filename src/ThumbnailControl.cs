@@ -229,7 +229,7 @@ namespace YoutubeNet
             }
             gridSize = ClientSize.Width / cols;
 
-            // Rounds up, e.g. width 330 with thumbSize 100 gives 3 columns of 110 pixels, and 7
+            // Rounds up, e.g. width 330 with setThumbSize 100 gives 3 columns of 110 pixels, and 7
             // images give 3 rows and a scroll height of 330.
             rows = images.Count / cols;
             if (images.Count % cols > 0)
