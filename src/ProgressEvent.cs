@@ -11,13 +11,13 @@ namespace YoutubeNet
 	// Contains the download progress
 	public class ProgressEvent : EventArgs 
 	{
-		private int p;
-		private string s;
+		private int m_nPercentDone;
+		private string m_sState;
 		private int m_nListIndex;
 
 		public ProgressEvent(int percentDone, long lCurrent, long lFileLength, int nListIndex)
 		{
-			p = percentDone;
+			m_nPercentDone = percentDone;
 			m_nListIndex = nListIndex;
 			m_lCurrent = lCurrent;
 			m_lFileLength = lFileLength;
@@ -25,7 +25,7 @@ namespace YoutubeNet
 
 		public ProgressEvent(string state, int nListIndex) 
 		{
-			s = state;
+			m_sState = state;
 			m_nListIndex = nListIndex;
 		}
 
@@ -34,19 +34,19 @@ namespace YoutubeNet
 		/// </summary>
 		public ProgressEvent(int percentDone, string state, int nListIndex) 
 		{
-			p  = percentDone;
-			s = state;
+			m_nPercentDone = percentDone;
+			m_sState = state;
 			m_nListIndex = nListIndex;
 		}
 
 		public int PercentDone 
 		{
-			get { return p; }
+			get { return m_nPercentDone; }
 		}
 
 		public string DownloadState 
 		{
-			get { return s; }
+			get { return m_sState; }
 		}
 
 		public int Index 
