@@ -97,7 +97,7 @@ namespace YoutubeNet
 						isCancel = true;
 						break;
 					}
-					currentPosition += (int)readSize;
+					currentPosition += readSize;
 					// 読みだしたデータをEncode
 					string buff = Encoding.ASCII.GetString(downBuffer,0,readSize);
 					strHtml += buff;
@@ -223,7 +223,7 @@ namespace YoutubeNet
 							}
 
 							// For the event
-							currentPosition += (int)readSize;
+							currentPosition += readSize;
 							// Progress is raised at most every 2 seconds, and only when the size
 							// is known. The timer restarts after each report.
 							TimeSpan timeTakenSoFar = DateTime.Now.Subtract(StartTime);
