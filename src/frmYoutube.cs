@@ -604,12 +604,11 @@ namespace YoutubeNet {
                     btnSearch.Enabled = true;
                     return;
                 }
-                int a = Convert.ToInt32(result);
-                m_frmMessage.SetMessage(a);
+                m_frmMessage.SetMessage(Convert.ToInt32(result));
             }
         }
         protected void SendVideoHandler(VideoData data){
-            this.BeginInvoke(new SVHandler(SendVideo),new object[] {data});;
+            this.BeginInvoke(new SVHandler(SendVideo),new object[] {data});
         }
         private delegate void SVHandler(VideoData data);
         private void SendVideo(VideoData data){
@@ -1097,7 +1096,7 @@ namespace YoutubeNet {
                 strText.Append("投稿者,");
                 strText.Append("閲覧数,");
                 strText.Append("サムネイル");
-                writer.WriteLine(strText.ToString().Substring(0, strText.ToString().Length));
+                writer.WriteLine(strText.ToString());
                 strText.Length = 0;
 
                 DataRow[] selectRows;
@@ -1167,7 +1166,7 @@ namespace YoutubeNet {
                         else {
                             strText.Append("");//最後の列なのでカンマは付けない
                         }
-                        writer.WriteLine(strText.ToString().Substring(0, strText.ToString().Length));
+                        writer.WriteLine(strText.ToString());
                         strText.Length = 0;
                     }
                 }
